@@ -1,0 +1,74 @@
+using System;
+using System.IO;
+using System.Text;
+
+namespace Pegasus.Backend.Services.DaemonService
+{
+    /// <summary>
+    /// Messages are a two-byte big-endian length followed by that many UTF-16 bytes, e.g. "ab" is
+    /// 00 04 then four bytes.
+    /// </summary>
+    public class StreamString: IDisposable
+    {
+        #region Private fields
+
+        private readonly Stream _ioStream;
+        private readonly UnicodeEncoding _streamEncoding;
+
+        #endregion
+
+        #region Constructors
+
+        public StreamString(Stream ioStream)
+        {
+            _ioStream = ioStream;
+            _streamEncoding = new UnicodeEncoding();
+        }
+
+        #endregion
+
+        #region Public methods
+
+        public string ReadString()
+        {
+            int len = 0;
+            // At end of stream ReadByte returns -1, making len negative and the array allocation
+            // throw.
+            len = _ioStream.ReadByte() * 256;
+            len += _ioStream.ReadByte();
+            var inBuffer = new byte[len];
+            // A single Read may return fewer than len bytes; the return value is not checked.
+            _ioStream.Read(inBuffer, 0, len);
+
+            return _streamEncoding.GetString(inBuffer);
+        }
+
+        public int WriteString(string outString)
+        {
+            byte[] outBuffer = _streamEncoding.GetBytes(outString);
+            int len = outBuffer.Length;
+            // Longer payloads are cut to 65535 bytes, which can split a UTF-16 character; the
+            // return value still counts the full length.
+            if (len > UInt16.MaxValue)
+            {
+                len = (int)UInt16.MaxValue;
+            }
+            _ioStream.WriteByte((byte)(len / 256));
+            _ioStream.WriteByte((byte)(len & 255));
+            _ioStream.Write(outBuffer, 0, len);
+            _ioStream.Flush();
+
+            return outBuffer.Length + 2;
+        }
+
+        /// <summary>
+        /// Disposes the wrapped stream, so the pipe is closed when this wrapper is.
+        /// </summary>
+        public void Dispose()
+        {
+            _ioStream?.Dispose();
+        }
+
+        #endregion
+    }
+}
