@@ -13,6 +13,8 @@ namespace Pegasus.Backend.Services.DaemonService
         private const string DaemonName = "Pegasus.Backend.Services.DaemonService.exe";
         static int Main(string[] args)
         {
+            Log.Logger = new LoggerConfiguration().MinimumLevel.Debug().WriteTo.Console().CreateLogger();
+
             // The Topshelf exit code becomes the process exit code.
             return (int) HostFactory.Run(x =>
             {
