@@ -63,8 +63,7 @@ namespace Pegasus.Backend.Services.DaemonService
                     if (FirstRetryTime.HasValue && FirstRetryTime.Value.AddMinutes(RetryUntil) < DateTime.Now)
                     {
                         var t = DateTime.Now.Subtract(FirstRetryTime.Value);
-                        // TimeSpan.Minutes is only the minutes part, so 75 minutes logs as 15.
-                        Log.Error($"Failed to start service {ServiceName} in {t.Minutes} minutes.");
+                        Log.Error($"Failed to start service {ServiceName} in {(int) t.TotalMinutes} minutes.");
                         IsServiceError = true;
                         return;
                     }
