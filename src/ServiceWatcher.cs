@@ -169,9 +169,12 @@ namespace Pegasus.Backend.Services.DaemonService
                             _serviceControllers.OrderBy(i => i.Priority).ToList().ForEach(i => i.Start());
                         }
 
-                        // Cancellation throws from the delay, which the catch logs as a failure.
                         await Task.Delay(10 * 1000, _cancellationTokenSource.Token);
                     }
+                }
+                catch (TaskCanceledException)
+                {
+                    // Stop cancels the delay: watching ends, and that is no failure.
                 }
                 catch (Exception e)
                 {
