@@ -10,10 +10,16 @@ namespace Pegasus.Backend.Services.DaemonService
     {
         #region Constructors
 
-        private const string DaemonName = "Pegasus.Backend.Services.DaemonService.exe";
+        private const string DaemonName = "Pegasus.Backend.Services.DaemonService";
         static int Main(string[] args)
         {
             Log.Logger = new LoggerConfiguration().MinimumLevel.Debug().WriteTo.Console().CreateLogger();
+
+            if (IsDaemonRunning())
+            {
+                Log.Error("Another " + DaemonName + " is already running; this one exits.");
+                return 1;
+            }
 
             // The Topshelf exit code becomes the process exit code.
             return (int) HostFactory.Run(x =>

@@ -84,6 +84,8 @@ namespace Pegasus.Backend.Services.DaemonService
         public void Start()
         {
             Log.Information("Service Watcher is starting.");
+            _pipeServer = new PipeServer(PipeServerName, 1);
+            _pipeServer.Run(ProcessRequest);
             GuardServices();
 
             Log.Information("Service Watcher is started.");

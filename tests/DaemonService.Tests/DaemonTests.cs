@@ -19,15 +19,33 @@ namespace Pegasus.Backend.Services.DaemonService
         public void StartsStoppedAutomaticServicesOnlyAndStopsOnCtrlC()
         {
             var folder = Folder();
-            var daemon = new DaemonProcess(folder);
+            using (var daemon = new DaemonProcess(folder))
+            {
+                // Keeper comes last in the cycle, so the others have had their turn once it is started.
+                Wait.Until(() => File.Exists(folder.PathOf("keeper")), "Keeper to be started");
+                Assert.False(File.Exists(folder.PathOf("helper")));
+                Assert.False(File.Exists(folder.PathOf("retired")));
 
-            // Keeper comes last in the cycle, so the others have had their turn once it is started.
-            Wait.Until(() => File.Exists(folder.PathOf("keeper")), "Keeper to be started");
-            Assert.False(File.Exists(folder.PathOf("helper")));
-            Assert.False(File.Exists(folder.PathOf("retired")));
+                Assert.Equal(0, daemon.Interrupt());
+                Assert.Contains(daemon.Output, i => i.Contains("Daemon service stopped."));
+                Assert.DoesNotContain(daemon.Output, i => i.Contains("failed"));
+            }
+        }
 
-            Assert.Equal(0, daemon.Interrupt());
-            Assert.Contains(daemon.Output, i => i.Contains("Daemon service stopped."));
+        [Fact]
+        public void SecondDaemonIsRefusedWhileOneRuns()
+        {
+            using (var first = new DaemonProcess(Folder()))
+            {
+                first.WaitForOutput("Daemon service started.");
+                using (var second = new DaemonProcess(Folder()))
+                {
+                    Assert.Equal(1, second.Exit());
+                    Assert.Contains(second.Output, i => i.Contains("is already running"));
+                    Assert.DoesNotContain(second.Output, i => i.Contains("Daemon service start"));
+                }
+                Assert.Equal(0, first.Interrupt());
+            }
         }
     }
 }

@@ -19,7 +19,7 @@ namespace Pegasus.Backend.Services.DaemonService
         [Fact]
         public void RetriesWithinTheWindowThenStaysInErrorState()
         {
-            var log = TestLog.Events;
+            var log = TestLog.Start();
             var flaky = new ServiceControllerBase { ServiceName = "Flaky", NeedWatched = true, RetryUntil = 5 };
 
             flaky.Start();
@@ -37,6 +37,7 @@ namespace Pegasus.Backend.Services.DaemonService
 
             Assert.True(flaky.IsServiceError);
             Assert.Equal(2, Tries());
+            Assert.Contains("Failed to start service Flaky in 75 minutes.", log.Messages(LogEventLevel.Error));
             Assert.Contains("Service Flaky is in error state. Please contact the service supporter.", log.Messages(LogEventLevel.Error));
         }
 

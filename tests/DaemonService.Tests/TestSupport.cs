@@ -41,16 +41,16 @@ namespace Pegasus.Backend.Services.DaemonService
         }
     }
 
-    /// <summary>The daemon's executable, run under Mono in a service folder, with its output kept.</summary>
-    internal sealed class DaemonProcess
+    /// <summary>The daemon's launcher, run in a service folder, with its output kept.</summary>
+    internal sealed class DaemonProcess : IDisposable
     {
         private readonly Process _process;
         private readonly ConcurrentQueue<string> _output = new ConcurrentQueue<string>();
 
         public DaemonProcess(ServiceFolder folder)
         {
-            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Pegasus.Backend.Services.DaemonService.exe");
-            var info = new ProcessStartInfo("mono", exe)
+            var launcher = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Pegasus.Backend.Services.DaemonService");
+            var info = new ProcessStartInfo(launcher)
             {
                 WorkingDirectory = folder.Root,
                 UseShellExecute = false,
@@ -79,17 +79,27 @@ namespace Pegasus.Backend.Services.DaemonService
             _process.WaitForExit();
             return _process.ExitCode;
         }
+
+        /// <summary>Kills a daemon that a failed test left running, so it refuses no later one.</summary>
+        public void Dispose()
+        {
+            if (!_process.HasExited)
+            {
+                _process.Kill();
+            }
+        }
     }
 
-    /// <summary>Collects what the code run in this process logs.</summary>
+    /// <summary>Collects what the code run in this process logs from now on.</summary>
     internal sealed class TestLog : ILogEventSink
     {
-        public static readonly TestLog Events = new TestLog();
         private readonly ConcurrentQueue<LogEvent> _events = new ConcurrentQueue<LogEvent>();
 
-        static TestLog()
+        public static TestLog Start()
         {
-            Log.Logger = new LoggerConfiguration().MinimumLevel.Debug().WriteTo.Sink(Events).CreateLogger();
+            var log = new TestLog();
+            Log.Logger = new LoggerConfiguration().MinimumLevel.Debug().WriteTo.Sink(log).CreateLogger();
+            return log;
         }
 
         public void Emit(LogEvent logEvent) => _events.Enqueue(logEvent);
