@@ -46,7 +46,7 @@ namespace Pegasus.Backend.Services.DaemonService
                 ServiceWatcher.Instance.Stop();
             });
 
-            Assert.Single(log.Messages(LogEventLevel.Information), i => i.EndsWith(" registered."));
+            Assert.Single(log.Messages(LogEventLevel.Information), i => i.EndsWith(" is registered."));
             Assert.Empty(log.Messages(LogEventLevel.Error));
         }
 

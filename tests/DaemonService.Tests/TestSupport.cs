@@ -30,7 +30,7 @@ namespace Pegasus.Backend.Services.DaemonService
             File.WriteAllText(PathOf("Services.json"), servicesJson);
         }
 
-        public string PathOf(string name) => System.IO.Path.Combine(Root, name);
+        public string PathOf(string name) => Path.Combine(Root, name);
 
         /// <summary>Makes this folder the current one and its file the stand-in's, for code run in this process.</summary>
         public ServiceFolder Enter()
@@ -76,6 +76,7 @@ namespace Pegasus.Backend.Services.DaemonService
         public int Exit()
         {
             Assert.True(_process.WaitForExit(20000), "the daemon did not exit");
+            // Without a timeout it also waits for the last of the output.
             _process.WaitForExit();
             return _process.ExitCode;
         }
