@@ -34,7 +34,7 @@ namespace Pegasus.Backend.Services.DaemonService
 
         #region Public methods
 
-        public void Run(Action<string> threadProc)
+        public void Run(Action<string> requestProcessor)
         {
             if (_isServerRunning)
             {
@@ -51,9 +51,7 @@ namespace Pegasus.Backend.Services.DaemonService
                     // A new instance per loop pass; numThreads caps how many instances of this
                     // pipe name may exist at once.
                     var pipeServer = new NamedPipeServerStream(_name, PipeDirection.InOut, _numThreads);
-                    var threadId = Thread.CurrentThread.ManagedThreadId;
                     string request;
-                    var requestProcessor = threadProc;
                     // Blocks until a client connects; Stop relies on ConnectToSelf to release this
                     // wait.
                     pipeServer.WaitForConnection();
@@ -68,7 +66,6 @@ namespace Pegasus.Backend.Services.DaemonService
                     Console.WriteLine("Client connected.");
                     try
                     {
-                        request = "";
                         using (var ss = new StreamString(pipeServer))
                         {
                             request = ss.ReadString();
