@@ -31,10 +31,9 @@ namespace Pegasus.Backend.Services.DaemonService
 
         public string ReadString()
         {
-            int len = 0;
             // At end of stream ReadByte returns -1, making len negative and the array allocation
             // throw.
-            len = _ioStream.ReadByte() * 256;
+            int len = _ioStream.ReadByte() * 256;
             len += _ioStream.ReadByte();
             var inBuffer = new byte[len];
             // A single Read may return fewer than len bytes; the return value is not checked.
@@ -51,7 +50,7 @@ namespace Pegasus.Backend.Services.DaemonService
             // return value still counts the full length.
             if (len > UInt16.MaxValue)
             {
-                len = (int)UInt16.MaxValue;
+                len = UInt16.MaxValue;
             }
             _ioStream.WriteByte((byte)(len / 256));
             _ioStream.WriteByte((byte)(len & 255));
