@@ -123,7 +123,7 @@ namespace Pegasus.Backend.Services.DaemonService
             if (_serviceControllers == null)
             {
                 _manualResetEvent.WaitOne(30 * 1000);
-            };
+            }
 
             // Requests are "name.command", e.g. "Foo.start"; the service name itself cannot
             // contain a dot.
