@@ -8,7 +8,7 @@ namespace Pegasus.Backend.Services.DaemonService
 {
     class Program
     {
-        #region Constructors
+        #region Entry point
 
         private const string DaemonName = "Pegasus.Backend.Services.DaemonService";
         static int Main(string[] args)
