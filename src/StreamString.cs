@@ -31,13 +31,25 @@ namespace Pegasus.Backend.Services.DaemonService
 
         public string ReadString()
         {
-            // At end of stream ReadByte returns -1, making len negative and the array allocation
-            // throw.
+            // At end of stream ReadByte returns -1, making len negative.
             int len = _ioStream.ReadByte() * 256;
             len += _ioStream.ReadByte();
+            if (len < 0)
+            {
+                throw new EndOfStreamException();
+            }
             var inBuffer = new byte[len];
-            // A single Read may return fewer than len bytes; the return value is not checked.
-            _ioStream.Read(inBuffer, 0, len);
+            // A single Read may return fewer than len bytes, so read until all have come.
+            var read = 0;
+            while (read < len)
+            {
+                var count = _ioStream.Read(inBuffer, read, len - read);
+                if (count == 0)
+                {
+                    throw new EndOfStreamException();
+                }
+                read += count;
+            }
 
             return _streamEncoding.GetString(inBuffer);
         }

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -50,17 +51,24 @@ namespace Pegasus.Backend.Services.DaemonService
             Assert.Empty(log.Messages(LogEventLevel.Error));
         }
 
+        /// <summary>Hands out at most three bytes a read, as a pipe may deliver a message in chunks.</summary>
+        private sealed class TrickleStream : MemoryStream
+        {
+            public TrickleStream(byte[] buffer) : base(buffer) { }
+
+            public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 3));
+        }
+
         [Fact]
-        public void StreamStringFramesWithBigEndianLengthOfUtf16Bytes()
+        public void StreamStringFramesWithBigEndianLengthOfUtf16BytesAndReadsThemInChunks()
         {
             var message = new string('\u00e9', 200);
             var stream = new MemoryStream();
 
             new StreamString(stream).WriteString(message);
-            stream.Position = 0;
 
             Assert.Equal(new byte[] { 1, 144 }, stream.ToArray().Take(2));
-            Assert.Equal(message, new StreamString(stream).ReadString());
+            Assert.Equal(message, new StreamString(new TrickleStream(stream.ToArray())).ReadString());
         }
     }
 }
