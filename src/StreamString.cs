@@ -58,18 +58,18 @@ namespace Pegasus.Backend.Services.DaemonService
         {
             byte[] outBuffer = _streamEncoding.GetBytes(outString);
             int len = outBuffer.Length;
-            // Longer payloads are cut to 65535 bytes, which can split a UTF-16 character; the
-            // return value still counts the full length.
+            // Longer payloads are cut to 65534 bytes, a whole number of UTF-16 code units; the
+            // return value counts the bytes written.
             if (len > UInt16.MaxValue)
             {
-                len = UInt16.MaxValue;
+                len = UInt16.MaxValue - 1;
             }
             _ioStream.WriteByte((byte)(len / 256));
             _ioStream.WriteByte((byte)(len & 255));
             _ioStream.Write(outBuffer, 0, len);
             _ioStream.Flush();
 
-            return outBuffer.Length + 2;
+            return len + 2;
         }
 
         /// <summary>
