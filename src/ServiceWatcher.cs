@@ -155,8 +155,8 @@ namespace Pegasus.Backend.Services.DaemonService
 
         private void GuardServices()
         {
-            // The whole loop runs in one task; any exception, including load failure, ends
-            // watching for good.
+            // The whole loop runs in one task; any exception, including load failure, ends the
+            // process, so the host sees the failure and service recovery can start it again.
             Task.Run(async () =>
             {
                 try
@@ -181,6 +181,7 @@ namespace Pegasus.Backend.Services.DaemonService
                 catch (Exception e)
                 {
                     Log.Error("Start service watcher failed. " + e.Message);
+                    Environment.Exit(1);
                 }
             }, _cancellationTokenSource.Token);
         }

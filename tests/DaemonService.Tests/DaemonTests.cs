@@ -32,6 +32,18 @@ namespace Pegasus.Backend.Services.DaemonService
         }
 
         [Fact]
+        public void ExitsWhenServicesJsonCannotBeLoaded()
+        {
+            var folder = Folder();
+            File.Delete(folder.PathOf("Services.json"));
+            using (var daemon = new DaemonProcess(folder))
+            {
+                Assert.Equal(1, daemon.Exit());
+                Assert.Contains(daemon.Output, i => i.Contains("Start service watcher failed."));
+            }
+        }
+
+        [Fact]
         public void SecondDaemonIsRefusedWhileOneRuns()
         {
             using (var first = new DaemonProcess(Folder()))
