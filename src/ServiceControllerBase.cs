@@ -38,41 +38,42 @@ namespace Pegasus.Backend.Services.DaemonService
                     return;
                 }
 
-                var sc = new ServiceController(ServiceName);
-
-                if (sc.Status == ServiceControllerStatus.Running || sc.Status == ServiceControllerStatus.StartPending)
+                using (var sc = new ServiceController(ServiceName))
                 {
-                    Log.Debug($"Service {ServiceName} is already in {sc.Status}");
-                    // A running service clears the retry window so a later stop gets a fresh
-                    // RetryUntil minutes.
-                    FirstRetryTime = null;
-                    IsServiceError = false;
-                    return;
-                }
-
-                if (sc.StartType == ServiceStartMode.Disabled || sc.StartType == ServiceStartMode.Manual)
-                {
-                    Log.Debug($"The start type of service {ServiceName} is {sc.StartType}. Service {ServiceName} will not be started.");
-                    return;
-                }
-
-                if (sc.Status == ServiceControllerStatus.Stopped || sc.Status == ServiceControllerStatus.StopPending)
-                {
-                    // RetryUntil is in minutes from the first start attempt, e.g. first attempt
-                    // 10:00 with RetryUntil 5 fails after 10:05.
-                    if (FirstRetryTime.HasValue && FirstRetryTime.Value.AddMinutes(RetryUntil) < DateTime.Now)
+                    if (sc.Status == ServiceControllerStatus.Running || sc.Status == ServiceControllerStatus.StartPending)
                     {
-                        var t = DateTime.Now.Subtract(FirstRetryTime.Value);
-                        Log.Error($"Failed to start service {ServiceName} in {(int) t.TotalMinutes} minutes.");
-                        IsServiceError = true;
+                        Log.Debug($"Service {ServiceName} is already in {sc.Status}");
+                        // A running service clears the retry window so a later stop gets a fresh
+                        // RetryUntil minutes.
+                        FirstRetryTime = null;
+                        IsServiceError = false;
                         return;
                     }
 
-                    Log.Debug($"Service {ServiceName} is in {sc.Status} status. Trying to start service {ServiceName}...");
-                    sc.Start();
-                    // Kept on later attempts so the window counts from the first try, not the
-                    // latest.
-                    FirstRetryTime = FirstRetryTime ?? DateTime.Now;
+                    if (sc.StartType == ServiceStartMode.Disabled || sc.StartType == ServiceStartMode.Manual)
+                    {
+                        Log.Debug($"The start type of service {ServiceName} is {sc.StartType}. Service {ServiceName} will not be started.");
+                        return;
+                    }
+
+                    if (sc.Status == ServiceControllerStatus.Stopped || sc.Status == ServiceControllerStatus.StopPending)
+                    {
+                        // RetryUntil is in minutes from the first start attempt, e.g. first attempt
+                        // 10:00 with RetryUntil 5 fails after 10:05.
+                        if (FirstRetryTime.HasValue && FirstRetryTime.Value.AddMinutes(RetryUntil) < DateTime.Now)
+                        {
+                            var t = DateTime.Now.Subtract(FirstRetryTime.Value);
+                            Log.Error($"Failed to start service {ServiceName} in {(int) t.TotalMinutes} minutes.");
+                            IsServiceError = true;
+                            return;
+                        }
+
+                        Log.Debug($"Service {ServiceName} is in {sc.Status} status. Trying to start service {ServiceName}...");
+                        sc.Start();
+                        // Kept on later attempts so the window counts from the first try, not the
+                        // latest.
+                        FirstRetryTime = FirstRetryTime ?? DateTime.Now;
+                    }
                 }
             }
             catch (Exception e)

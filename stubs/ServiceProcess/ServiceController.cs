@@ -24,7 +24,7 @@ namespace System.ServiceProcess
         Disabled = 4
     }
 
-    public class ServiceController
+    public class ServiceController : IDisposable
     {
         private static readonly Dictionary<string, Process> Started = new Dictionary<string, Process>();
 
@@ -59,6 +59,11 @@ namespace System.ServiceProcess
             {
                 Started[ServiceName] = Process.Start(command);
             }
+        }
+
+        /// <summary>Holds no handle, so there is nothing to release.</summary>
+        public void Dispose()
+        {
         }
 
         public static ServiceController[] GetServices()
