@@ -60,6 +60,7 @@ namespace Pegasus.Backend.Services.DaemonService
                     // request.
                     if (_cancellationTokenSource.IsCancellationRequested)
                     {
+                        pipeServer.Close();
                         return;
                     }
 
