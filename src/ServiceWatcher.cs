@@ -178,7 +178,9 @@ namespace Pegasus.Backend.Services.DaemonService
                 {
                     // Stop cancels the delay: watching ends, and that is no failure.
                 }
-                catch (Exception e)
+                // Nor is what ends a cycle after Stop, such as the runtime aborting this thread
+                // as the process exits.
+                catch (Exception e) when (!_cancellationTokenSource.IsCancellationRequested)
                 {
                     Log.Error("Start service watcher failed. " + e.Message);
                     Environment.Exit(1);
